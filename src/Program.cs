@@ -7,7 +7,7 @@ using Microsoft.Win32;
 
 namespace Garranix.Tools.ACAFRS
 {
-    class Program
+    partial class Program
     {
         private static string LOGFILE = @"C:\ACA\Logs\ACAFRS.log";
 
@@ -39,8 +39,6 @@ namespace Garranix.Tools.ACAFRS
             foreach (FileSystemAccessRule rule in rules)
             {
                 string sMsg = String.Format("        User: {0}", rule.IdentityReference);
-                Log_WriteLine(sMsg);
-                sMsg = String.Format("        User: {0}", rule.IdentityReference);
                 Log_WriteLine(sMsg);
                 sMsg = String.Format("        Type: {0}", rule.AccessControlType);
                 Log_WriteLine(sMsg);
