@@ -43,16 +43,21 @@ namespace Garranix.Tools.ACAFRS
             return entries;
         }
 
-        public static string Get(string sName)
+        public static T Get<T>(string sName) where T : ObjectSecurity, new()
         {
+            T security = new T();
             string sSddl;
-            return Load().TryGetValue(sName, out sSddl) ? sSddl : null;
+            if (Load().TryGetValue(sName, out sSddl))
+            {
+                security.SetSecurityDescriptorSddlForm(sSddl);
+            }
+            return security;
         }
 
-        public static void Set(string sName, string sSddl)
+        public static void Set(string sName, ObjectSecurity security)
         {
             Dictionary<string, string> entries = Load();
-            entries[sName] = sSddl;
+            entries[sName] = security.GetSecurityDescriptorSddlForm(AccessControlSections.Access);
             List<string> lines = new List<string>();
             foreach (KeyValuePair<string, string> entry in entries)
             {
@@ -76,18 +81,12 @@ namespace Garranix.Tools.ACAFRS
 
         public static DirectorySecurity GetAccessControl(string sPath)
         {
-            DirectorySecurity security = new DirectorySecurity();
-            string sSddl = AccessControlStore.Get(Path.GetFullPath(sPath));
-            if (sSddl != null)
-            {
-                security.SetSecurityDescriptorSddlForm(sSddl);
-            }
-            return security;
+            return AccessControlStore.Get<DirectorySecurity>(Path.GetFullPath(sPath));
         }
 
         public static void SetAccessControl(string sPath, DirectorySecurity security)
         {
-            AccessControlStore.Set(Path.GetFullPath(sPath), security.GetSecurityDescriptorSddlForm(AccessControlSections.Access));
+            AccessControlStore.Set(Path.GetFullPath(sPath), security);
         }
     }
 
@@ -112,18 +111,12 @@ namespace Garranix.Tools.ACAFRS
 
         public RegistrySecurity GetAccessControl()
         {
-            RegistrySecurity security = new RegistrySecurity();
-            string sSddl = AccessControlStore.Get(Key.Name);
-            if (sSddl != null)
-            {
-                security.SetSecurityDescriptorSddlForm(sSddl);
-            }
-            return security;
+            return AccessControlStore.Get<RegistrySecurity>(Key.Name);
         }
 
         public void SetAccessControl(RegistrySecurity security)
         {
-            AccessControlStore.Set(Key.Name, security.GetSecurityDescriptorSddlForm(AccessControlSections.Access));
+            AccessControlStore.Set(Key.Name, security);
         }
 
         public override string ToString()
