@@ -29,8 +29,8 @@ namespace Garranix.Tools.ACAFRS
             foreach(string Txt in Args)
             {
                 // Look for new parameters (-,/ or --) and a
-                // possible enclosed value (=,:)
-                Parts = Spliter.Split(Txt, 3);
+                // possible enclosed value (=,:); a value alone is not split
+                Parts = Regex.IsMatch(Txt, @"^-{1,2}|^/") ? Spliter.Split(Txt, 3) : new string[] { Txt };
                 
                switch(Parts.Length){
                 

@@ -203,6 +203,7 @@ namespace Garranix.Tools.ACAFRS
             }
             catch (ArgumentNullException ex)
             {
+                Console.WriteLine("ERROR (ArgumentNulException): " + ex.Message);
                 if (bLog)
                 {
                     Log_WriteLine("ERROR (ArgumentNulException): " + ex.Message);
@@ -212,6 +213,7 @@ namespace Garranix.Tools.ACAFRS
             }
             catch (SecurityException ex)
             {
+                Console.WriteLine("ERROR (SecurityException): " + ex.Message);
                 if (bLog)
                 {
                     Log_WriteLine("ERROR (SecurityException): " + ex.Message);
@@ -221,6 +223,7 @@ namespace Garranix.Tools.ACAFRS
             }
             catch (ArgumentException ex)
             {
+                Console.WriteLine("ERROR (ArgumentException): " + ex.Message);
                 if (bLog)
                 {
                     Log_WriteLine("ERROR (ArgumentException): " + ex.Message);
@@ -230,6 +233,7 @@ namespace Garranix.Tools.ACAFRS
             }
             catch (ObjectDisposedException ex)
             {
+                Console.WriteLine("ERROR (ObjectDisposedException): " + ex.Message);
                 if (bLog)
                 {
                     Log_WriteLine("ERROR (ObjectDisposedException): " + ex.Message);
@@ -239,6 +243,7 @@ namespace Garranix.Tools.ACAFRS
             }
             catch (UnauthorizedAccessException ex)
             {
+                Console.WriteLine("ERROR (UnauthorizedAccessException): " + ex.Message);
                 if (bLog)
                 {
                     Log_WriteLine("ERROR (UnauthorizedAccessException): " + ex.Message);
@@ -248,6 +253,7 @@ namespace Garranix.Tools.ACAFRS
             }
             catch (InvalidOperationException ex)
             {
+                Console.WriteLine("ERROR (InvalidOperationException): " + ex.Message);
                 if (bLog)
                 {
                     Log_WriteLine("ERROR (InvalidOperationException): " + ex.Message);
@@ -257,6 +263,7 @@ namespace Garranix.Tools.ACAFRS
             }
             catch (System.IO.IOException ex)
             {
+                Console.WriteLine("ERROR (IOException): " + ex.Message);
                 if (bLog)
                 {
                     Log_WriteLine("ERROR (IOException): " + ex.Message);
@@ -308,6 +315,7 @@ namespace Garranix.Tools.ACAFRS
                 string sMsg = String.Format("The registry key <{0}> does not need a change in access rights.", sRegKey);
                 if (bLog) Log_WriteLine(sMsg);
                 if (bVerbose) Console.WriteLine(sMsg);
+                objSubKey.Close();
             }
         }
         static void Main(string[] args)
@@ -417,7 +425,7 @@ namespace Garranix.Tools.ACAFRS
                 Console.WriteLine(sMsg);
                 Console.WriteLine("Use ACAFRS -h for help.");
 
-                Log_Header(args);
+                if (!bLog) Log_Header(args);
                 Log_WriteLine(sMsg);
                 Log_Footer();
             }

@@ -39,15 +39,16 @@ namespace Garranix.Tools.ACAFRS.Tests
         [Fact]
         public void ParsesFormsValuesAndRepeats()
         {
-            CmdParams Params = new CmdParams(new[] { "-a", "1", "--b=2", "/c:\"x y\"", "/C:3", "-e", "/F", "-G", "'7'" });
+            CmdParams Params = new CmdParams(new[] { "-a", "1", "--b=2", "/c:\"x y\"", "/C:3", "-e", "/F", "-G", "'7'", "-k", @"C:\x=y" });
             Assert.Equal("1", Params["a"]);
             Assert.Equal("2", Params["b"]);
             Assert.Equal("x y", Params["c"]);
             Assert.Equal("true", Params["e"]);
             Assert.Equal("true", Params["f"]);
             Assert.Equal("7", Params["g"]);
+            Assert.Equal(@"C:\x=y", Params["k"]);
             Assert.Null(Params["x"]);
-            Assert.Equal(6, Params.Count);
+            Assert.Equal(7, Params.Count);
         }
     }
 }

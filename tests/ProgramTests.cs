@@ -55,6 +55,9 @@ namespace Garranix.Tools.ACAFRS.Tests
                 sOutput = CmdParamsTests.Run("/V", "/Key=" + sRegKey);
                 Assert.Contains(String.Format("The registry key <{0}> does not need a change in access rights.", sRegKey), sOutput);
                 Assert.DoesNotContain("Changing security...", sOutput);
+
+                sOutput = CmdParamsTests.Run("/K:" + sRegKey + new string('x', 300));
+                Assert.Contains("ERROR (ArgumentException): ", sOutput);
             }
             finally
             {
