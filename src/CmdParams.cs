@@ -12,7 +12,7 @@ namespace Garranix.Tools.ACAFRS
         public CmdParams(string[] Args)
         {
             Parameters = new StringDictionary();
-            Regex Spliter = new Regex(@"^-{1,2}|^/|=|:",
+            Regex Splitter = new Regex(@"^-{1,2}|^/|=|:",
                 RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
             Regex Remover = new Regex(@"^['""]?(.*?)['""]?$",
@@ -30,7 +30,7 @@ namespace Garranix.Tools.ACAFRS
             {
                 // Look for new parameters (-,/ or --) and a
                 // possible enclosed value (=,:); a value alone is not split
-                Parts = Regex.IsMatch(Txt, @"^-{1,2}|^/") ? Spliter.Split(Txt, 3) : new string[] { Txt };
+                Parts = Regex.IsMatch(Txt, @"^-{1,2}|^/") ? Splitter.Split(Txt, 3) : new string[] { Txt };
                 
                switch(Parts.Length){
                 

@@ -21,15 +21,15 @@ namespace Garranix.Tools.ACAFRS
             }
             if (!File.Exists(LOGFILE))
             {
-                StreamWriter streamWritter = File.CreateText(LOGFILE);
-                streamWritter.WriteLine(sLogLine);
-                streamWritter.Close();
+                StreamWriter streamWriter = File.CreateText(LOGFILE);
+                streamWriter.WriteLine(sLogLine);
+                streamWriter.Close();
             }
             else
             {
-                StreamWriter streamWritter = File.AppendText(LOGFILE);
-                streamWritter.WriteLine(sLogLine);
-                streamWritter.Close();
+                StreamWriter streamWriter = File.AppendText(LOGFILE);
+                streamWriter.WriteLine(sLogLine);
+                streamWriter.Close();
             }
         }
         private static void Log_DirectorySecurity(DirectorySecurity security)
@@ -79,15 +79,15 @@ namespace Garranix.Tools.ACAFRS
             Log_WriteLine("============================== ACAFRS finished. ==============================");
         }
 
-        private static bool DirectorySecrityNeedsChange(DirectorySecurity security, FileSystemAccessRule rule)
+        private static bool DirectorySecurityNeedsChange(DirectorySecurity security, FileSystemAccessRule rule)
         {
             bool bNeedsChange = true;
             AuthorizationRuleCollection rules = security.GetAccessRules(true, true, typeof(SecurityIdentifier));
-            foreach (FileSystemAccessRule rule1 in rules)
+            foreach (FileSystemAccessRule existingRule in rules)
             {
-                if ((rule1.IdentityReference.Equals(rule.IdentityReference))
-                && (rule1.AccessControlType == rule.AccessControlType)
-                && (rule1.FileSystemRights == rule.FileSystemRights))
+                if ((existingRule.IdentityReference.Equals(rule.IdentityReference))
+                && (existingRule.AccessControlType == rule.AccessControlType)
+                && (existingRule.FileSystemRights == rule.FileSystemRights))
                 {
                     bNeedsChange = false;
                     break;
@@ -100,11 +100,11 @@ namespace Garranix.Tools.ACAFRS
         {
             bool bNeedsChange = true;
             AuthorizationRuleCollection rules = security.GetAccessRules(true, true, typeof(SecurityIdentifier));
-            foreach (RegistryAccessRule rule1 in rules)
+            foreach (RegistryAccessRule existingRule in rules)
             {
-                if ((rule1.IdentityReference.Equals(rule.IdentityReference))
-                && (rule1.AccessControlType == rule.AccessControlType)
-                && (rule1.RegistryRights == rule.RegistryRights))
+                if ((existingRule.IdentityReference.Equals(rule.IdentityReference))
+                && (existingRule.AccessControlType == rule.AccessControlType)
+                && (existingRule.RegistryRights == rule.RegistryRights))
                 {
                     bNeedsChange = false;
                     break;
@@ -154,7 +154,7 @@ namespace Garranix.Tools.ACAFRS
                                                                  , PropagationFlags.None
                                                                  , AccessControlType.Allow);
 
-            if (DirectorySecrityNeedsChange(security, rule))
+            if (DirectorySecurityNeedsChange(security, rule))
             {
                 if (bVerbose)
                 {
