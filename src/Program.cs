@@ -261,7 +261,7 @@ namespace Garranix.Tools.ACAFRS
                 }
                 return;
             }
-            catch (System.IO.IOException ex)
+            catch (IOException ex)
             {
                 Console.WriteLine("ERROR (IOException): " + ex.Message);
                 if (bLog)
@@ -324,7 +324,6 @@ namespace Garranix.Tools.ACAFRS
             string sRegKey = @"SOFTWARE\ACA";
 
             CmdParams Params = new CmdParams(args);
-            int iParamCount = Params.Count;
 
             bool bVerbose = false;
             bool bRegKey = false;
